@@ -8,7 +8,7 @@ namespace MinoTo
 
         public LoggerConfigElement(String sn)
         {
-
+            SerialNumber = sn;
         }
 
         public LoggerConfigElement()

@@ -32,10 +32,13 @@ namespace MinoTo
                     MinoToConfigurationManager.config.Sections.Add(loggersKey, section);
                     MinoToConfigurationManager.config.Save(ConfigurationSaveMode.Modified);
                     
-                    FileInfo info = new FileInfo(exePath);
-                    FileSecurity sec = info.GetAccessControl();
-                    sec.SetAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
-                    info.SetAccessControl(sec);
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        FileInfo info = new FileInfo(exePath);
+                        FileSecurity sec = info.GetAccessControl();
+                        sec.SetAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+                        info.SetAccessControl(sec);
+                    }
 
                     ConfigurationManager.RefreshSection(loggersKey);
                 }

@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace MinoTo  {
     public partial class LoggerConnection : IDisposable {
@@ -174,6 +180,10 @@ namespace MinoTo  {
             bool disp = false;
             try {
                 connectionCancelled = false;
+                // Listening before the constructor returns, so the logger can connect at once.
+                listenerConnection = Module1.netconn_new();
+                Module1.netconn_bind(listenerConnection, ourPpppAddress, loggerPort);
+                Module1.netconn_listen(listenerConnection);
                 disp = true;
             }
             finally {
@@ -209,6 +219,7 @@ namespace MinoTo  {
             System.Threading.Monitor.Enter(LoggerConnection.@lock);
             loggerConnection.forwarders.Add(dataPorts[myConInfo]);
             System.Threading.Monitor.Exit(LoggerConnection.@lock);
+            dataPorts[myConInfo].Start();
         }
 
         protected void RemoveDataPort(conInfo myConInfo) {
@@ -234,6 +245,116 @@ namespace MinoTo  {
         /// </summary>
         protected override void ProcessClosing(conInfo myConInfo) {
             RemoveDataPort(myConInfo);
+        }
+
+        /// <summary>
+        /// Active mode: the logger cannot reach the client's address, so PORT names a one-shot
+        /// backwarder on our PPP address that carries the data connection on to the client.
+        /// </summary>
+        protected override unsafe void ProcessOutPacket(byte** buf, short* bytes, conInfo myConInfo) {
+            Match port = Regex.Match(Encoding.ASCII.GetString(*buf, *bytes), @"^PORT \d+,\d+,\d+,\d+,(\d+),(\d+)\r?\n?$", RegexOptions.IgnoreCase);
+            ushort portNo;
+            byte[] command;
+
+            if (!port.Success)
+                return;
+            portNo = (ushort)(int.Parse(port.Groups[1].Value) * 256 + int.Parse(port.Groups[2].Value));
+            RemoveDataPort(myConInfo);
+            StartActiveDataPortBackwarder(&portNo, myConInfo);
+
+            command = Encoding.ASCII.GetBytes("PORT " + LoggerConnection.ToIPAddress(ourPpppAddress).ToString().Replace('.', ',') + "," + port.Groups[1].Value + "," + port.Groups[2].Value + "\r\n");
+            *bytes = (short)command.Length;
+            *buf = (byte*)Marshal.AllocHGlobal(command.Length);
+            Marshal.Copy(command, 0, (IntPtr)(*buf), command.Length);
+        }
+    }
+
+    public class LoggerList : Form {
+        public enum tabs { loggers, setup, about }
+
+        public delegate void LoggerStateMayHaveChangedDelegate(int delay);
+        public LoggerStateMayHaveChangedDelegate loggerStateMayHaveChangedDelegate;
+
+        protected TabControl tabControl;
+        protected ListBox loggerListBox;
+        protected TextBox ipBaseTextBox;
+        protected NumericUpDown detectionDelayUpDown;
+        protected CheckBox launchBrowserCheckBox;
+
+        public LoggerList() {
+            FlowLayoutPanel setupPanel = new FlowLayoutPanel();
+            Button saveButton = new Button();
+            Label aboutLabel = new Label();
+
+            Text = "MinoTo";
+            tabControl = new TabControl();
+            tabControl.Dock = DockStyle.Fill;
+            tabControl.TabPages.Add("Loggers");
+            tabControl.TabPages.Add("Configuration");
+            tabControl.TabPages.Add("About");
+
+            loggerListBox = new ListBox();
+            loggerListBox.Dock = DockStyle.Fill;
+            tabControl.TabPages[(int)tabs.loggers].Controls.Add(loggerListBox);
+
+            ipBaseTextBox = new TextBox();
+            detectionDelayUpDown = new NumericUpDown();
+            detectionDelayUpDown.Maximum = uint.MaxValue;
+            launchBrowserCheckBox = new CheckBox();
+            launchBrowserCheckBox.Text = "LaunchBrowser";
+            launchBrowserCheckBox.AutoSize = true;
+            saveButton.Text = "Save";
+            saveButton.Click += new EventHandler(this.saveButton_Click);
+            setupPanel.Dock = DockStyle.Fill;
+            setupPanel.FlowDirection = FlowDirection.TopDown;
+            setupPanel.Controls.AddRange(new Control[] { new Label { Text = "IpBase", AutoSize = true }, ipBaseTextBox, new Label { Text = "DetectionDelay (ms)", AutoSize = true }, detectionDelayUpDown, launchBrowserCheckBox, saveButton });
+            tabControl.TabPages[(int)tabs.setup].Controls.Add(setupPanel);
+
+            aboutLabel.Text = Application.ProductName + " " + Application.ProductVersion;
+            aboutLabel.Dock = DockStyle.Fill;
+            tabControl.TabPages[(int)tabs.about].Controls.Add(aboutLabel);
+
+            Controls.Add(tabControl);
+            // NewInstanceNotifyThread may BeginInvoke before the dialog was ever shown.
+            CreateHandle();
+        }
+
+        /// <summary>
+        /// Shows the dialog on that tab, filled afresh; a dialog already showing is only activated.
+        /// </summary>
+        public void ShowDialog(tabs tab) {
+            OptionSection options = (OptionSection)MinoToConfigurationManager.config.GetSection("optionsSection");
+
+            tabControl.SelectedIndex = (int)tab;
+            loggerListBox.Items.Clear();
+            System.Threading.Monitor.Enter(LoggerConnection.@lock);
+            foreach (LoggerConnection connection in LoggerConnection.connections.Values)
+                loggerListBox.Items.Add(connection.serialNo + "    http://" + LoggerConnection.ToIPAddress(connection.pcAddress) + "/");
+            System.Threading.Monitor.Exit(LoggerConnection.@lock);
+            ipBaseTextBox.Text = LoggerConnection.ToIPAddress(options.IpBase.IpBase).ToString();
+            detectionDelayUpDown.Value = options.DetectionDelay.DetectionDelay;
+            launchBrowserCheckBox.Checked = options.LaunchBrowser.LaunchBrowser;
+
+            if (Visible)
+                Activate();
+            else
+                ShowDialog();
+        }
+
+        protected void saveButton_Click(object sender, EventArgs e) {
+            OptionSection options = (OptionSection)MinoToConfigurationManager.config.GetSection("optionsSection");
+            IPAddress ipBase;
+
+            if (!IPAddress.TryParse(ipBaseTextBox.Text, out ipBase) || ipBase.AddressFamily != AddressFamily.InterNetwork) {
+                MessageBox.Show(this, "IpBase is not an address: " + ipBaseTextBox.Text, Text);
+                return;
+            }
+            options.IpBase.IpBase = LoggerConnection.ToUInt32(ipBase);
+            options.DetectionDelay.DetectionDelay = (uint)detectionDelayUpDown.Value;
+            options.LaunchBrowser.LaunchBrowser = launchBrowserCheckBox.Checked;
+            // Modified would leave out the loggers read from the file under Mono.
+            MinoToConfigurationManager.config.Save(ConfigurationSaveMode.Full);
+            loggerStateMayHaveChangedDelegate(0);
         }
     }
 } 

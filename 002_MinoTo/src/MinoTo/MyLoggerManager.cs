@@ -73,7 +73,6 @@ namespace MinoTo  {
 
 
             this.notifyIcon.Visible = true;
-            this.notifyIcon.Visible = false;
 
             loggerListForm = new LoggerList();
             loggerListForm.loggerStateMayHaveChangedDelegate = this.ReportLoggerStatemayHaveChanged;
