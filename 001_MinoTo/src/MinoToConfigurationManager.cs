@@ -56,6 +56,7 @@ namespace MinoTo
             catch(ConfigurationErrorsException exept)
             {
                 Console.WriteLine("[Error exception: {0}]", exept.ToString());
+                throw;
             }
         }
 
