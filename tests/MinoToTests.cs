@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -45,6 +46,10 @@ public class MinoToTests {
         finally {
             Monitor.Exit(LoggerConnection.@lock);
         }
+    }
+
+    static string EventLogText(string eventLog) {
+        return Directory.Exists(eventLog) ? string.Concat(Array.ConvertAll(Directory.GetFiles(eventLog, "*", SearchOption.AllDirectories), File.ReadAllText)) : "";
     }
 
     static TcpClient ConnectWhenListening(string address, int port) {
@@ -125,7 +130,7 @@ public class MinoToTests {
 
         Assert.Null(Connection("HT0001"));
         Assert.Throws<SocketException>(() => new TcpClient("127.1.3.1", 80));
-        Assert.Contains("HT0001", string.Concat(Array.ConvertAll(Directory.GetFiles(eventLog, "*", SearchOption.AllDirectories), File.ReadAllText)));
+        Assert.Contains("HT0001", EventLogText(eventLog));
     }
 
     [Fact]
@@ -200,6 +205,23 @@ public class MinoToTests {
             Devices();
             service.loggerManager.ReportLoggerStatemayHaveChanged(0);
             WaitFor(() => Connection("DT0001") == null && Connection("DT0003") == null);
+        }
+    }
+
+    [Fact]
+    public void ServiceEndsWhenStoppedWithALoggerConnected() {
+        string eventLog = Path.Combine(Path.GetTempPath(), "minoto-eventlog-" + Guid.NewGuid());
+        Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLog);
+        Devices("0403 D000 SV0001 127.0.0.42 127.0.0.43 Service");
+        Process service = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + eventLog + ".lock " + typeof(MinoToWinService).Assembly.Location) { UseShellExecute = false });
+        try {
+            Assert.True(WaitFor(() => EventLogText(eventLog).Contains("SV0001")));
+            Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+            Assert.True(service.WaitForExit(10000));
+        }
+        finally {
+            if (!service.HasExited)
+                service.Kill();
         }
     }
 }

@@ -34,6 +34,7 @@ namespace MinoTo  {
 
             loggerConnectionThread = new Thread(this.LoggerConnectionThread);
             loggerConnectionThread.Name = "Logger " + serialNo;
+            loggerConnectionThread.IsBackground = true;
             loggerConnectionThread.Start();
         }
 

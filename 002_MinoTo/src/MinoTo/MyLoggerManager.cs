@@ -83,14 +83,15 @@ namespace MinoTo  {
             // releases a single wait.
             loggerStateMayHaveChangedEvent = new AutoResetEvent(true);
 
-            // Both threads are foreground threads and loop forever, so they keep the process alive
-            // after OnStop.
+            // Both threads loop forever; as background threads they let the process end after OnStop.
             thread = new Thread(this.LoggerDetectionThread);
             thread.Name = "Detection";
+            thread.IsBackground = true;
             thread.Start();
 
             thread = new Thread(this.NewInstanceNotifyThread);
             thread.Name = "Instance";
+            thread.IsBackground = true;
             thread.Start();
         }
 

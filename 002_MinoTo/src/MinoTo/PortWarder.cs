@@ -19,6 +19,7 @@ namespace MinoTo  {
 
         public void Start() {
             listenerThread = new Thread(this.ListenerThread);
+            listenerThread.IsBackground = true;
             listenerThread.Start();
         }
 
@@ -48,6 +49,8 @@ namespace MinoTo  {
             info.connectionClosedEvent = new ManualResetEvent(false);
             info.outgoingThread = new Thread(() => OutgoingThread(info));
             info.incomingThread = new Thread(() => IncomingThread(info));
+            info.outgoingThread.IsBackground = true;
+            info.incomingThread.IsBackground = true;
 
             System.Threading.Monitor.Enter(LoggerConnection.@lock);
             connections.Add(info);

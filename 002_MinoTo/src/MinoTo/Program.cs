@@ -24,7 +24,6 @@ namespace MinoTo  {
                 Application.AddMessageFilter(new MessageQuitFilter());
                 Application.Run();
                 service.loggerManager.KillNotifyIcon();
-                // The manager's threads are foreground threads that never end.
                 Environment.Exit(0);
             }
             else {
