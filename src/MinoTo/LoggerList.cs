@@ -103,7 +103,7 @@ namespace MinoTo  {
 
     abstract partial class PortWarder : IDisposable {
         protected LoggerConnection loggerConnection;
-        protected uint ourPpppAddress;
+        protected uint ourPppAddress;
         protected uint loggersPppAddress;
         protected ushort loggerPort;
         protected uint pcAddress;
@@ -155,8 +155,8 @@ namespace MinoTo  {
     }
 
     partial class PortForwarder : PortWarder {
-        public unsafe PortForwarder(LoggerConnection lc, uint ourPpppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, bool once, TcpListener l) :
-            base(lc, ourPpppAddress, loggersPppAddress, loggerPort, pcAddress, pcPort, once) {
+        public unsafe PortForwarder(LoggerConnection lc, uint ourPppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, bool once, TcpListener l) :
+            base(lc, ourPppAddress, loggersPppAddress, loggerPort, pcAddress, pcPort, once) {
             // If the body throws after the base part is built, the base part is disposed before
             // the exception leaves.
             bool disp = false;
@@ -175,14 +175,14 @@ namespace MinoTo  {
         protected unsafe netconn* listenerConnection;
         protected bool connectionCancelled;
 
-        public unsafe PortBackwarder(LoggerConnection lc, uint ourPpppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, bool once):
-            base(lc, ourPpppAddress, loggersPppAddress, loggerPort, pcAddress, pcPort, once) {
+        public unsafe PortBackwarder(LoggerConnection lc, uint ourPppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, bool once):
+            base(lc, ourPppAddress, loggersPppAddress, loggerPort, pcAddress, pcPort, once) {
             bool disp = false;
             try {
                 connectionCancelled = false;
                 // Listening before the constructor returns, so the logger can connect at once.
                 listenerConnection = Module1.netconn_new();
-                Module1.netconn_bind(listenerConnection, ourPpppAddress, loggerPort);
+                Module1.netconn_bind(listenerConnection, ourPppAddress, loggerPort);
                 Module1.netconn_listen(listenerConnection);
                 disp = true;
             }
@@ -199,8 +199,8 @@ namespace MinoTo  {
         /// <summary>
         /// The control channel is never one-shot; its data channels are one-shot backwarders.
         /// </summary>
-        public unsafe FtpPortForwarder(LoggerConnection lc, uint ourPpppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, TcpListener l) :
-            base(lc, ourPpppAddress, loggersPppAddress, loggerPort, pcAddress, pcPort, false, l) {
+        public unsafe FtpPortForwarder(LoggerConnection lc, uint ourPppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, TcpListener l) :
+            base(lc, ourPppAddress, loggersPppAddress, loggerPort, pcAddress, pcPort, false, l) {
             bool disp = false;
             try {
                 dataPorts = new Dictionary<conInfo, PortWarder>();
@@ -215,7 +215,7 @@ namespace MinoTo  {
         protected unsafe void StartActiveDataPortBackwarder(ushort* portNo, conInfo myConInfo) {
 			// Keyed by the control connection, so each has at most one entry here; also added to
 			// the logger's forwarders under @lock so RemoveForwarders stops it at teardown.
-			dataPorts[myConInfo] = new PortBackwarder(loggerConnection, ourPpppAddress, loggersPppAddress, *portNo, pcAddress, portNo, true);
+			dataPorts[myConInfo] = new PortBackwarder(loggerConnection, ourPppAddress, loggersPppAddress, *portNo, pcAddress, portNo, true);
             System.Threading.Monitor.Enter(LoggerConnection.@lock);
             loggerConnection.forwarders.Add(dataPorts[myConInfo]);
             System.Threading.Monitor.Exit(LoggerConnection.@lock);
@@ -262,7 +262,7 @@ namespace MinoTo  {
             RemoveDataPort(myConInfo);
             StartActiveDataPortBackwarder(&portNo, myConInfo);
 
-            command = Encoding.ASCII.GetBytes("PORT " + LoggerConnection.ToIPAddress(ourPpppAddress).ToString().Replace('.', ',') + "," + port.Groups[1].Value + "," + port.Groups[2].Value + "\r\n");
+            command = Encoding.ASCII.GetBytes("PORT " + LoggerConnection.ToIPAddress(ourPppAddress).ToString().Replace('.', ',') + "," + port.Groups[1].Value + "," + port.Groups[2].Value + "\r\n");
             *bytes = (short)command.Length;
             *buf = (byte*)Marshal.AllocHGlobal(command.Length);
             Marshal.Copy(command, 0, (IntPtr)(*buf), command.Length);

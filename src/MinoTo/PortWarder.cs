@@ -6,9 +6,9 @@ using System.Threading;
 
 namespace MinoTo  {
     abstract partial class PortWarder {
-        protected unsafe PortWarder(LoggerConnection lc, uint ourPpppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, bool once) {
+        protected unsafe PortWarder(LoggerConnection lc, uint ourPppAddress, uint loggersPppAddress, ushort loggerPort, uint pcAddress, ushort* pcPort, bool once) {
             this.loggerConnection = lc;
-            this.ourPpppAddress = ourPpppAddress;
+            this.ourPppAddress = ourPppAddress;
             this.loggersPppAddress = loggersPppAddress;
             this.loggerPort = loggerPort;
             this.pcAddress = pcAddress;
@@ -150,7 +150,7 @@ namespace MinoTo  {
                 }
                 netcon = Module1.netconn_new();
                 // Bound to our PPP address, so the logger sees the connection come over the link.
-                if (Module1.netconn_bind(netcon, ourPpppAddress, 0) != 0 || Module1.netconn_connect(netcon, loggersPppAddress, loggerPort) != 0) {
+                if (Module1.netconn_bind(netcon, ourPppAddress, 0) != 0 || Module1.netconn_connect(netcon, loggersPppAddress, loggerPort) != 0) {
                     MyLoggerManager.LogWarning("Cannot connect to " + LoggerConnection.ToIPAddress(loggersPppAddress) + ":" + loggerPort, 3);
                     client.Close();
                     Module1.netconn_delete(netcon);
