@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 /// <summary>
@@ -7,7 +6,6 @@ using System.Windows.Forms;
 class MessageQuitFilter : IMessageFilter {
 	private const int WM_CLOSE = 0x0010;
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public virtual bool PreFilterMessage(ref Message m) {
 		if (m.Msg == WM_CLOSE) {
 			Application.Exit();

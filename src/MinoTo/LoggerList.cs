@@ -27,7 +27,7 @@ namespace MinoTo  {
         /// Boxed once into one shared object; Monitor on an unboxed value would box a new object
         /// per call and lock nothing.
         /// </summary>
-        public static System.ValueType @lock = (System.ValueType)0;
+        public static System.ValueType @lock = 0;
 
         protected unsafe void* ftHandle;
         protected LoggerList loggerList;
@@ -36,7 +36,7 @@ namespace MinoTo  {
 
         private unsafe void ReleaseResources() {
             connections.Remove(connectionHandle);
-            Module1.delete((void*)pppAddresses);
+            Module1.delete(pppAddresses);
         }
 
         public static void Close(string serialNo) {

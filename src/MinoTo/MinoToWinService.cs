@@ -47,10 +47,7 @@ namespace MinoTo  {
 			{
 				if(this.components != null)
 				{
-					if(this.components is IDisposable)
-					{
-						(this.components as IDisposable).Dispose();
-					}
+					this.components.Dispose();
 				}
 			}
 			

@@ -6,8 +6,6 @@ using System.Windows.Forms;
 using System.Reflection;
 using System.Diagnostics;
 
-using System.Runtime.InteropServices;
-
 namespace MinoTo  {
     public partial class MyLoggerManager {
 
@@ -162,10 +160,8 @@ namespace MinoTo  {
             logToEventLog(description, number, EventLogEntryType.Information);
         }
 
-        [return: MarshalAsAttribute(UnmanagedType.U1)]
         public static bool IsOurs(ushort vid, ushort pid) {
-            bool result = (vid == 0x0403 && pid == 0xD000);
-            return (result);
+            return vid == 0x0403 && pid == 0xD000;
         }
 
         protected void notifyIcon_DoubleClick(object sender, System.EventArgs e) {
@@ -188,7 +184,6 @@ namespace MinoTo  {
 
         protected void NewInstanceNotifyThread() {
             while (true) {
-                //  semaphore...
                 instanceSemaphore.WaitOne();
                 // BeginInvoke needs the form's window handle, which may not exist yet, so this
                 // polls every 100 ms until it does.
